@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using TheEditorWasReplaced.Core;
 using UnityEngine;
 
 namespace TheEditorWasReplaced.Shared

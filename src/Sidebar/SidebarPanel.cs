@@ -4,7 +4,6 @@ using System.Text;
 using TheEditorWasReplaced.Api;
 using TheEditorWasReplaced.CodeFiles;
 using TheEditorWasReplaced.Core;
-using TheEditorWasReplaced.LevelEditor;
 using TheEditorWasReplaced.Shared;
 using TheEditorWasReplaced.Windows;
 using UnityEngine;

@@ -1,0 +1,69 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TheEditorWasReplaced.Tests
+{
+    /// <summary>The game with the plug-in, started once for the whole run as the start does.</summary>
+    internal static class Game
+    {
+        private static MainSim _sim;
+
+        public static string SaveDir { get; private set; }
+
+        public static MainSim Sim
+        {
+            get
+            {
+                if (_sim == null)
+                {
+                    Application.persistentDataPath = NewFolder();
+                    SaveDir = NewSave(("main.py", "x = 1\n"), ("lib/util.py", "def helper():\n  return 2\n"));
+                    _sim = Host.Start(SaveDir);
+                    EngineLoop.Run(2);
+                }
+                return _sim;
+            }
+        }
+
+        public static Workspace Workspace => Sim.workspace;
+
+        public static CodeWindow Window(string key) => Workspace.codeWindows[key];
+
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tewr-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>A save folder holding the given files (slash-separated paths).</summary>
+        public static string NewSave(params (string path, string text)[] files)
+        {
+            string dir = NewFolder();
+            foreach (var (path, text) in files)
+            {
+                string full = Path.Combine(dir, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(full));
+                File.WriteAllText(full, text);
+            }
+            return dir;
+        }
+
+        /// <summary>Closes every window and loads another save folder, as loading a save in the game does.</summary>
+        public static void Load(string saveDir)
+        {
+            foreach (CodeWindow window in Workspace.codeWindows.Values.ToList())
+                Workspace.RemoveWindow(window);
+            OptionHolder.SetOption("activeSave", saveDir);
+            Saver.Load(Sim);
+            EngineLoop.Run(2);
+        }
+
+        public static T Find<T>(string name) where T : Component =>
+            Resources.FindObjectsOfTypeAll<T>().First(c => c.name == name);
+    }
+}
