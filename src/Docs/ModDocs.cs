@@ -56,9 +56,8 @@ namespace TheEditorWasReplaced.Docs
             {
                 if (home.Contains(anchor))
                 {
-                    // Replace inserts the link after every occurrence of the anchor, not only the
-                    // first.
-                    return home.Replace(anchor, anchor + "\n" + _linkLabel);
+                    // The link goes after the anchor's first occurrence only.
+                    return home.Insert(home.IndexOf(anchor) + anchor.Length, "\n" + _linkLabel);
                 }
             }
 
