@@ -168,7 +168,7 @@ internal static class CodeIndentPatches
             // Walks back from the selection end, recording each newline inside the selection. It
             // stops at the first newline before the selection start, or at -1 at text start. Each
             // index i marks a line starting at i + 1.
-            for (; j >= 0 && (j >= prevSelectionStart || prevText[j] != '\n'); j--)
+            for (; j >= 0 && (j >= selectionStart || prevText[j] != '\n'); j--)
             {
                 if (prevText[j] == '\n')
                     lines.Add(j);
@@ -218,7 +218,7 @@ internal static class CodeIndentPatches
             if (backwards)
             {
                 input.stringPosition = selectionEnd - shift;
-                input.selectionStringFocusPosition = prevSelectionStart - shift;
+                input.selectionStringFocusPosition = selectionStart - shift;
             }
             else
             {
@@ -228,7 +228,7 @@ internal static class CodeIndentPatches
         else
         {
             input.stringPosition = selectionEnd + shift;
-            input.selectionStringFocusPosition = prevSelectionStart + 1; // Opposite of unindent behaviour for user's sanity
+            input.selectionStringFocusPosition = selectionStart + 1; // Opposite of unindent behaviour for user's sanity
         }
         if (__instance.workspace.codeCompleter.IsOpen)
             __instance.workspace.codeCompleter.Close();
