@@ -73,7 +73,8 @@ namespace TheEditorWasReplaced.Windows
         public static void OnWindowRemoved(object window)
         {
             Component component = window as Component;
-            if (component == null) return;
+            // A reference test: a window the game destroyed at once is pruned below.
+            if (component is null) return;
             pruneDestroyed();
             TrackedWindow entry = findByGameObject(component.gameObject);
             if (entry != null)
