@@ -32,9 +32,10 @@ namespace TheEditorWasReplaced.Sidebar
                     var name = parts[i];
                     // The prefix up to this segment; for "a.b.c" at i = 1 this is "a.b".
                     var fullPath = string.Join(".", parts.Take(i + 1));
-                    // Matches by name regardless of kind, so a directory and a leaf of the same
-                    // name at one level resolve to the same node.
-                    var child = node.Children.FirstOrDefault(c => c.Name == name);
+                    // Matches by path regardless of kind, so a directory and a leaf of the same
+                    // name at one level resolve to the same node, while a directory's own file
+                    // (its FullPath is the directory's) is not taken for a child of that name.
+                    var child = node.Children.FirstOrDefault(c => c.FullPath == fullPath);
                     if (child == null)
                     {
                         child = new TreeNode { Name = name, FullPath = fullPath, IsDir = !isLeaf };
