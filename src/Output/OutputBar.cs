@@ -795,8 +795,12 @@ namespace TheEditorWasReplaced.Output
                 File.WriteAllText(path, string.Empty);
             }
             // With the .NET Framework's default of shell execute, a file path opens in the program
-            // the OS associates with it.
-            Process.Start(path);
+            // the OS associates with it. Mono on Linux doesn't hand a file to the desktop's opener
+            // that way, so the opener is called by name there.
+            if (Application.platform == RuntimePlatform.LinuxPlayer)
+                Process.Start("xdg-open", "\"" + path + "\"");
+            else
+                Process.Start(path);
         }
 
         private static void clearOutput()
