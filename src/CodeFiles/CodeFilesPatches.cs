@@ -4,6 +4,7 @@ using TheEditorWasReplaced.Core;
 using TheEditorWasReplaced.Output;
 using TheEditorWasReplaced.Shared;
 using TheEditorWasReplaced.Sidebar;
+using TheEditorWasReplaced.Windows;
 
 namespace TheEditorWasReplaced.CodeFiles
 {
@@ -13,6 +14,8 @@ namespace TheEditorWasReplaced.CodeFiles
         {
             // External files are opened before the saved sidebar state is reapplied.
             WorkspaceFiles.OpenExternalFiles(mainSim.workspace);
+            // The windows just opened took the previous save's states; the option's first.
+            EditorWindows.ApplyHideDefault();
             StatePersistence.ApplyLoadedState();
         }
 
