@@ -73,8 +73,7 @@ namespace TheEditorWasReplaced.Windows
         public static void OnWindowRemoved(object window)
         {
             Component component = window as Component;
-            // A reference test: a window the game destroyed at once is pruned below.
-            if (component is null) return;
+            if (component == null) return;
             pruneDestroyed();
             TrackedWindow entry = findByGameObject(component.gameObject);
             if (entry != null)
