@@ -196,6 +196,8 @@ public class OutputTests
         string file = Path.Combine(Application.persistentDataPath, "output.txt");
         File.Delete(file);
         System.Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        RuntimePlatform platform = Application.platform;
+        Application.platform = RuntimePlatform.LinuxPlayer;
         try
         {
             Click("TEWR_OutputOpenFile");
@@ -205,6 +207,7 @@ public class OutputTests
         finally
         {
             System.Environment.SetEnvironmentVariable("PATH", path);
+            Application.platform = platform;
         }
         Assert.True(File.Exists(file));
         Assert.Equal(file, File.ReadAllText(asked).Trim());

@@ -30,10 +30,19 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => id;
 
-        // Destroy takes effect at once here (Unity defers it to the end of the frame).
+        static readonly List<Object> pending = new List<Object>();
+
+        // As in Unity, Destroy takes effect at the end of the frame.
         public static void Destroy(Object obj)
         {
-            if (obj) obj.Destroyed();
+            if (obj) pending.Add(obj);
+        }
+
+        internal static void DestroyPending()
+        {
+            foreach (var obj in pending.ToArray())
+                if (obj) obj.Destroyed();
+            pending.Clear();
         }
 
         internal virtual void Destroyed() => Kill();
@@ -293,6 +302,7 @@ namespace UnityEngine
                     }
                     Send(b, "Update");
                 }
+                Object.DestroyPending();
                 Input.EndFrame();
             }
         }
