@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using TheEditorWasReplaced.Core;
 using TheEditorWasReplaced.Shared;
@@ -30,7 +31,7 @@ namespace TheEditorWasReplaced.CodeFiles
                 return;
             string key = SavePaths.DottedName(rel);
             if (e.ChangeType == WatcherChangeTypes.Deleted)
-                ExternalFileChanges.QueueDeleted(key);
+                ExternalFileChanges.QueueDeleted(key, e.FullPath);
             else
                 _changed[key] = e.FullPath;
         }
@@ -57,17 +58,22 @@ namespace TheEditorWasReplaced.CodeFiles
     /// </summary>
     internal static class ExternalFileChanges
     {
-        private static readonly ConcurrentQueue<string> _deleted = new ConcurrentQueue<string>();
+        private static readonly ConcurrentQueue<KeyValuePair<string, string>> _deleted =
+            new ConcurrentQueue<KeyValuePair<string, string>>();
 
-        internal static void QueueDeleted(string key)
+        internal static void QueueDeleted(string key, string path)
         {
-            _deleted.Enqueue(key);
+            _deleted.Enqueue(new KeyValuePair<string, string>(key, path));
         }
 
         public static void ProcessDeleted()
         {
-            while (_deleted.TryDequeue(out string key))
+            while (_deleted.TryDequeue(out KeyValuePair<string, string> deleted))
             {
+                // A file the save replaced (its older copy deleted, the new one moved in) is back.
+                string key = deleted.Key;
+                if (File.Exists(deleted.Value))
+                    continue;
                 Workspace workspace = MainSim.Inst != null ? MainSim.Inst.workspace : null;
                 if (workspace == null || !workspace.codeWindows.TryGetValue(key, out CodeWindow window) || window == null)
                     continue;
