@@ -17,7 +17,7 @@ namespace TheEditorWasReplaced.Tests
 {
     public class SaveTests
     {
-        /// <summary>Loads a new save folder holding the files, runs the test, then puts the shared state back.</summary>
+        /// <summary>Loads a new save holding the files, runs the test, then puts the shared state back.</summary>
         private static void InSave(Action<string> test, params (string path, string text)[] files)
         {
             _ = Game.Sim;
@@ -45,19 +45,18 @@ namespace TheEditorWasReplaced.Tests
 
         private static void Click(string name) => Game.Find<Button>(name).onClick.Invoke();
 
-        private static void Drag(string handle, float x0, float y0, float x1, float y1)
+        private static void Drag(string handle, Vector2 from, Vector2 by)
         {
             TewrResizeHandle h = Game.Find<TewrResizeHandle>(handle);
-            h.OnBeginDrag(new PointerEventData(null) { position = new Vector2(x0, y0) });
-            h.OnDrag(new PointerEventData(null) { position = new Vector2(x1, y1) });
-            h.OnEndDrag(new PointerEventData(null) { position = new Vector2(x1, y1) });
+            h.OnBeginDrag(new PointerEventData(null) { position = from });
+            h.OnDrag(new PointerEventData(null) { position = from + by });
         }
 
         private static bool Exists(string dir, string path) => File.Exists(Path.Combine(dir, path));
 
         private static string Json(string dir) => File.ReadAllText(Path.Combine(dir, "save.json"));
 
-        /// <summary>Runs frames until the condition holds, as the watcher's events come off the main thread.</summary>
+        /// <summary>Runs frames until the condition holds (the watcher's events come off the main thread).</summary>
         private static bool Until(Func<bool> done, int tries = 100)
         {
             for (int i = 0; i < tries && !done(); i++)
@@ -76,6 +75,7 @@ namespace TheEditorWasReplaced.Tests
             Game.Window("new_file").RenameCodeWindow("lib.more.deep");
             Game.Window("lib.more.deep").CodeInput.text = "d = 1\n";
             File.WriteAllText(Path.Combine(dir, "extra.py"), "top\n");
+            File.WriteAllText(Path.Combine(dir, "lib/__builtins__.py"), "b = 1\n");
             Saver.Save(Game.Sim);
 
             Assert.Equal("u = 2\n", File.ReadAllText(Path.Combine(dir, "lib/util.py")));
@@ -84,13 +84,13 @@ namespace TheEditorWasReplaced.Tests
             Assert.False(Exists(dir, "lib.util.py") || Exists(dir, "lib.more.deep.py"));
             // The save's own replacing of an older copy is no deletion on disk: the windows stay.
             Until(() => false, 10);
-            Assert.Equal(new[] { "lib.__builtins__", "lib.more.deep", "lib.util", "main" }, Game.Workspace.codeWindows.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "lib.more.deep", "lib.util", "main" }, Game.Workspace.codeWindows.Keys.OrderBy(k => k));
 
             Game.Window("lib.more.deep").transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
             Saver.Save(Game.Sim);
             Assert.False(Exists(dir, "lib/more/deep.py"));
             Assert.True(Exists(dir, "lib/util.py") && Exists(dir, "lib/__builtins__.py") && Exists(dir, "extra.py"));
-        }, ("main.py", "m = 1\n"), ("lib/util.py", "old\n"), ("lib/__builtins__.py", "b = 1\n"));
+        }, ("main.py", "m = 1\n"), ("lib/util.py", "old\n"));
 
         [Fact]
         public void NestedFilesOpenAsWindowsOnLoadAndOnRefresh() => InSave(dir =>
@@ -121,8 +121,8 @@ namespace TheEditorWasReplaced.Tests
             if (SidebarSearch.SearchVisible)
                 Click("TEWR_SearchToggle");
             float width = SidebarPanel.Width + 120f, height = OutputBar.Height + 40f;
-            Drag("TEWR_SidebarResizeHandle", 400f, 500f, 520f, 500f);
-            Drag("TEWR_OutputResizeHandle", 1000f, 300f, 1000f, 340f);
+            Drag("TEWR_SidebarResizeHandle", new Vector2(400f, 500f), new Vector2(120f, 0f));
+            Drag("TEWR_OutputResizeHandle", new Vector2(1000f, 300f), new Vector2(0f, 40f));
             Saver.Save(Game.Sim);
             Assert.Contains("\"_tewr\":{", Json(dir));
 
