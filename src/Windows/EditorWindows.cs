@@ -72,10 +72,9 @@ namespace TheEditorWasReplaced.Windows
 
         public static void OnWindowRemoved(object window)
         {
-            // Pruned first: a window destroyed at once by RemoveWindow already reads as null below.
-            pruneDestroyed();
             Component component = window as Component;
             if (component == null) return;
+            pruneDestroyed();
             TrackedWindow entry = findByGameObject(component.gameObject);
             if (entry != null)
             {
