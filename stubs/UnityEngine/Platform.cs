@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
 
         // Settable by the host; the scroll delta lasts one frame.
         public static Vector3 mousePosition { get; set; }
@@ -29,20 +29,12 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
         // Stand-in only: the key goes down this frame and stays held until released.
         public static void PressKey(KeyCode key)
         {
             held.Add(key);
             down.Add(key);
-        }
-
-        // Stand-in only: the key comes up this frame.
-        public static void ReleaseKey(KeyCode key)
-        {
-            if (held.Remove(key))
-                up.Add(key);
         }
 
         // Stand-in only: no keys, mouse at the origin.
@@ -56,7 +48,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             down.Clear();
-            up.Clear();
             mouseScrollDelta = Vector2.zero;
         }
     }

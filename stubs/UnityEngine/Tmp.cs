@@ -169,7 +169,6 @@ namespace TMPro
             set => focus = Mathf.Clamp(value, 0, content.Length);
         }
 
-        public int caretPosition { get => stringPosition; set => stringPosition = value; }
 
         public void Select() => ActivateInputField();
 
