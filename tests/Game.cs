@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -61,6 +62,33 @@ namespace TheEditorWasReplaced.Tests
             OptionHolder.SetOption("activeSave", saveDir);
             Saver.Load(Sim);
             EngineLoop.Run(2);
+        }
+
+        /// <summary>
+        /// Starts the game with the plug-in anew, as the start does, in an app domain of its own on
+        /// the given data and save folders; runs two frames, then `check` there, and returns its result.
+        /// </summary>
+        public static object StartApart(string dataDir, string saveDir, Func<object> check)
+        {
+            AppDomain domain = AppDomain.CreateDomain("start", null,
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            try
+            {
+                domain.SetData("start", new object[] { dataDir, saveDir, check });
+                domain.DoCallBack(() =>
+                {
+                    var start = (object[])AppDomain.CurrentDomain.GetData("start");
+                    Application.persistentDataPath = (string)start[0];
+                    Host.Start((string)start[1]);
+                    EngineLoop.Run(2);
+                    AppDomain.CurrentDomain.SetData("result", ((Func<object>)start[2])());
+                });
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         public static T Find<T>(string name) where T : Component =>

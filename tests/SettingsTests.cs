@@ -29,6 +29,7 @@ namespace TheEditorWasReplaced.Tests
             Directory.CreateDirectory(Path.Combine(fonts, "sub"));
             void Write(string name, byte[] bytes) => File.WriteAllBytes(Path.Combine(fonts, name), bytes);
             Write("a.ttf", Face("Zeta Mono"));
+            Write("UPPER.TTF", Face("Upper Mono"));
             Write("b.ttf", Face("Plain Sans", pitch: 0));
             Write("sub/mac.otf", Face("Mac Mono", platform: 1));
             Write("dupe.ttf", Face("jetbrains mono"));
@@ -92,7 +93,7 @@ namespace TheEditorWasReplaced.Tests
             var fonts = GetAllOptions().OfType<DropdownOptionSO>().Where(o => o.optionName.EndsWith(" font"));
             // Proportional, no post/name table, truncated and bundled-name files are left out.
             Assert.All(fonts, o => Assert.Equal(new[] { "FiraCode", "JetBrains Mono", "Cascadia Mono", "IBM Plex Mono",
-                "Noto Mono", Sep, "Coll Mono", "Mac Mono", "Zeta Mono" }, o.options));
+                "Noto Mono", Sep, "Coll Mono", "Mac Mono", "Upper Mono", "Zeta Mono" }, o.options));
             Assert.Equal(2, fonts.Count());
         }
 
@@ -159,8 +160,22 @@ namespace TheEditorWasReplaced.Tests
             Assert.Contains(ManualLogSource.Lines, l => l.EndsWith($"swapped {swapped.Count} text components to 'Zeta Mono'."));
             Assert.All(own, t => Assert.StartsWith("FiraCode", t.font.name));
             Assert.DoesNotContain(texts, t => !Mod(t.transform) && t.font.name.StartsWith("FiraCode"));
+            // A second choice swaps the texts the first one swapped.
+            SetOption("editor font", "Cascadia Mono");
+            Assert.All(swapped, t => Assert.Equal("Cascadia Mono", t.font.name));
+            Assert.All(own, t => Assert.StartsWith("FiraCode", t.font.name));
             SetOption("editor font", Sep);
-            Assert.Equal("Zeta Mono", GetString("editor font", null));
+            Assert.Equal("Cascadia Mono", GetString("editor font", null));
+
+            // After a start with fonts from options.txt, the separator puts back those fonts.
+            string data = Game.NewFolder();
+            File.WriteAllText(data + "/options.txt", "editor font = Zeta Mono\nconsole font = Zeta Mono\n");
+            Assert.Equal("Zeta Mono|Zeta Mono", Game.StartApart(data, Game.NewSave(("main.py", "")), () =>
+            {
+                SetOption("editor font", Sep);
+                SetOption("console font", Sep);
+                return GetString("editor font", null) + "|" + GetString("console font", null);
+            }));
         });
 
         [Fact]

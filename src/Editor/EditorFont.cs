@@ -14,14 +14,16 @@ namespace TheEditorWasReplaced.Editor;
 internal static class EditorFont
 {
     /// <summary>
-    /// Only TextMeshPro components whose font asset name starts with this are swapped.
+    /// Only TextMeshPro components whose font asset name starts with this, or that this option
+    /// swapped before, are swapped.
     /// </summary>
     private const string _gameFontPrefix = "FiraCode";
 
     /// <summary>
-    /// The last real font chosen; picking the separator row resets the option to it.
+    /// The font in use, loaded or chosen; picking the separator row resets the option to it.
     /// </summary>
     private static string _appliedFont = _gameFontPrefix;
+    private static TMPro.TMP_FontAsset _swappedFont;
     private static bool _revertingFont = false;
     private static bool _subscribed = false;
 
@@ -49,7 +51,6 @@ internal static class EditorFont
             return;
         }
 
-        _appliedFont = selectedFont;
         Apply();
     }
 
@@ -58,6 +59,7 @@ internal static class EditorFont
         TMPro.TMP_FontAsset font = TheEditorWasReplaced.Shared.FontAssets.Get(ModConfig.EditorFontName);
         if (font == null)
             return;
+        _appliedFont = ModConfig.EditorFontName;
 
         int changed = 0;
         // FindObjectsOfTypeAll also returns inactive objects, so hidden editor windows are swapped
@@ -65,14 +67,15 @@ internal static class EditorFont
         foreach (TMPro.TextMeshProUGUI text in Resources.FindObjectsOfTypeAll<TMPro.TextMeshProUGUI>()) {
             if (text.font == null)
                 continue;
-            if (!text.font.name.StartsWith(_gameFontPrefix))
-                continue; // Only text in the game's editor font is swapped.
+            if (!text.font.name.StartsWith(_gameFontPrefix) && text.font != _swappedFont)
+                continue; // Only text in the game's editor font, or in this option's last font, is swapped.
             if (IsModUi(text.transform))
                 continue; // The mod's own UI keeps its font.
 
             text.font = font;
             changed++;
         }
+        _swappedFont = font;
 
         Plugin.Logger.LogInfo($"EditorFont: swapped {changed} text components to '{font.name}'.");
     }

@@ -88,8 +88,8 @@ namespace TheEditorWasReplaced.Output
         private static RectTransform _preserveCheck;
         private static TMP_Text _preserveLabel;
         /// <summary>
-        /// The last font accepted from the option, used as the fallback when the header row is
-        /// picked.
+        /// The font in use, loaded or accepted from the option, used as the fallback when the header
+        /// row is picked.
         /// </summary>
         private static string _appliedFont = "FiraCode";
 
@@ -523,6 +523,7 @@ namespace TheEditorWasReplaced.Output
                 TextAlignmentOptions.TopLeft);
             _text.richText = true;
             _text.font = FontAssets.Get(ModConfig.ConsoleFontName);
+            _appliedFont = ModConfig.ConsoleFontName;
             _text.rectTransform.offsetMin = new Vector2(_textInsetX, _textInsetY);
             // The right inset leaves room for the scrollbar, which sits 18.6 to 24.6 in from the
             // bar's right edge.

@@ -175,8 +175,7 @@ internal static class SystemFonts
 
     private static bool IsFontFile(string path)
     {
-        string extension = System.IO.Path.GetExtension(path);
-        // The comparison is case-sensitive, so a file ending in ".TTF" is not read.
+        string extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
         return extension == ".ttf" || extension == ".otf" || extension == ".ttc";
     }
 
