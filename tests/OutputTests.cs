@@ -145,15 +145,34 @@ public class OutputTests
             OptionHolder.SetOption("output scrollback", 15f);
             Run(Prints(1, 20));
             Assert.Equal(Lines(6, 20), Field.text);
-            // Below the slider's range counts as its minimum, 10.
+            // Below the slider's range counts as its minimum, 10. A trim is no new output.
+            Click("TEWR_OutputExpand");
             OptionHolder.SetOption("output scrollback", 3f);
             Frame();
+            Assert.False(Dot.activeSelf);
+            Click("TEWR_OutputStrip");
             Assert.Equal(Lines(11, 20), Field.text);
         }
         finally
         {
             OptionHolder.SetOption("output scrollback", old);
         }
+    }
+
+    [Fact]
+    public void ABarCollapsedInTheSaveStartsAsTheButtonCollapsesIt()
+    {
+        string save = Game.NewSave(("main.py", ""), ("save.json", "{\"_tewr\":{\"bar\":\"0\"}}"));
+        var sizes = (float[][])Game.StartApart(Game.NewFolder(), save, () =>
+        {
+            float[] Size() => new[] { Bar.rect.height, Bar.offsetMax.x };
+            float[] start = Size();
+            Click("TEWR_OutputExpand");
+            Click("TEWR_OutputExpand");
+            return new[] { start, Size() };
+        });
+        Assert.Equal(new[] { OutputBar.StripHeight, 0f }, sizes[1]);
+        Assert.Equal(sizes[1], sizes[0]);
     }
 
     [Fact]

@@ -35,12 +35,15 @@ namespace TheEditorWasReplaced.Output
             return !(_starting && OutputBar.Preserve);
         }
 
-        /// <summary>Trims the current log at once, as when the limit changes.</summary>
+        /// <summary>
+        /// Trims the current log at once, as when the limit changes. No output arrived, so the bar
+        /// redraws without lighting its unread dot.
+        /// </summary>
         public static void TrimCurrent()
         {
             Logger logger = MainSim.Inst != null ? MainSim.Inst.Logger : null;
             if (logger != null && trim(logger))
-                logger.NotifyChanged();
+                OutputBar.Redraw();
         }
 
         // Drops the oldest lines past the limit; true when any were dropped.

@@ -300,10 +300,10 @@ namespace TheEditorWasReplaced.Output
             createStrip();
             createBody();
             createHandle();
-            // Applies the kept expanded state. applyLayout right after sets the anchors, scale and
-            // height limit, then re-applies the height.
-            SetExpanded(_expanded);
+            // applyLayout sets the anchors, scale and height limit first, so the kept expanded
+            // state then sizes the bar against them, collapsed or not.
             applyLayout((RectTransform)rootCanvas.transform, uiScale());
+            SetExpanded(_expanded);
 
             _dirty = true;
             Plugin.Logger.LogInfo($"Created {_barName} ({StripHeight:0} strip, default body {DefaultHeight:0}).");
@@ -628,7 +628,7 @@ namespace TheEditorWasReplaced.Output
             _bar.pivot = new Vector2(1f, 0f);
             _bar.offsetMin = new Vector2(barWidth, 0f);
             _bar.localScale = new Vector3(scale, scale, 1f);
-            // Re-clamps the kept height against the new limit and re-applies it.
+            // Re-clamps the kept height against the new limit; an expanded bar takes it at once.
             SetHeight(_height);
         }
 
@@ -722,6 +722,12 @@ namespace TheEditorWasReplaced.Output
             _dirty = true;
         }
 
+        /// <summary>Redraws the log on a later tick without counting it as new output.</summary>
+        internal static void Redraw()
+        {
+            _dirty = true;
+        }
+
         private static void onOutputChanged()
         {
             _dirty = true;
@@ -799,9 +805,13 @@ namespace TheEditorWasReplaced.Output
             // the OS associates with it. Mono on Linux doesn't hand a file to the desktop's opener
             // that way, so the opener is called by name there.
             if (Application.platform == RuntimePlatform.LinuxPlayer)
+            {
                 Process.Start("xdg-open", "\"" + path + "\"");
+            }
             else
+            {
                 Process.Start(path);
+            }
         }
 
         private static void clearOutput()

@@ -133,6 +133,4 @@ public class Logger
     }
 
     public string GetOutputString() => string.Join("\n", lines);
-
-    public void NotifyChanged() => OnOutputChanged?.Invoke();
 }
