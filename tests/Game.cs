@@ -66,7 +66,8 @@ namespace TheEditorWasReplaced.Tests
 
         /// <summary>
         /// Starts the game with the plug-in anew, as the start does, in an app domain of its own on
-        /// the given data and save folders; runs two frames, then `check` there, and returns its result.
+        /// the given data and save folders and this domain's platform; runs two frames, then `check`
+        /// there, and returns its result.
         /// </summary>
         public static object StartApart(string dataDir, string saveDir, Func<object> check)
         {
@@ -74,11 +75,12 @@ namespace TheEditorWasReplaced.Tests
                 new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {
-                domain.SetData("start", new object[] { dataDir, saveDir, check });
+                domain.SetData("start", new object[] { dataDir, saveDir, check, Application.platform });
                 domain.DoCallBack(() =>
                 {
                     var start = (object[])AppDomain.CurrentDomain.GetData("start");
                     Application.persistentDataPath = (string)start[0];
+                    Application.platform = (RuntimePlatform)start[3];
                     Host.Start((string)start[1]);
                     EngineLoop.Run(2);
                     AppDomain.CurrentDomain.SetData("result", ((Func<object>)start[2])());
