@@ -54,13 +54,12 @@ namespace TheEditorWasReplaced.Tests
             return dir;
         }
 
-        /// <summary>Closes every window and loads another save folder, as loading a save in the game does.</summary>
+        /// <summary>Loads another save folder, as choosing a save in the game does.</summary>
         public static void Load(string saveDir)
         {
-            foreach (CodeWindow window in Workspace.codeWindows.Values.ToList())
-                Workspace.RemoveWindow(window);
+            MainSim sim = Sim;
             OptionHolder.SetOption("activeSave", saveDir);
-            Saver.Load(Sim);
+            Saver.Load(sim);
             EngineLoop.Run(2);
         }
 

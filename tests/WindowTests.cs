@@ -76,16 +76,21 @@ namespace TheEditorWasReplaced.Tests
         }
 
         [Fact]
-        public void EmptyOrUnchangedTitleRenamesNothing()
+        public void EmptyUnchangedOrTakenTitleRenamesNothing()
         {
-            CodeWindow main = Game.Window("main");
+            CodeWindow main = Game.Window("main"), util = Game.Window("lib.util");
             HideDefault(false);
             int renames = ManualLogSource.Lines.Count(l => l.Contains("Renamed tracked window"));
             Retitle(main, "");
             Retitle(main, "main");
+            // The game refuses a name another window has.
+            Retitle(util, "main");
             HideDefault(true);
             Assert.Same(main, Game.Window("main"));
             Assert.Equal("main", Title(main));
+            Assert.Equal("lib.util", Title(util));
+            Assert.Same(main, EditorWindows.FindTracked("main").CodeWindow);
+            Assert.Same(util, EditorWindows.FindTracked("lib.util").CodeWindow);
             Assert.Equal(renames, ManualLogSource.Lines.Count(l => l.Contains("Renamed tracked window")));
         }
 

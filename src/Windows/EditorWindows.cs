@@ -90,10 +90,11 @@ namespace TheEditorWasReplaced.Windows
             if (component == null || newWindowName == null) return;
             pruneDestroyed();
             TrackedWindow entry = findByGameObject(component.gameObject);
-            if (entry != null)
+            // A rename the game refused leaves the window's file name, and so its entry, as it was.
+            if (entry != null && GetFileName(component) != entry.Key)
             {
-                // The entry is removed under its old key before re-adding. If another entry
-                // already has newWindowName (ignoring case), that entry is overwritten.
+                // The entry is removed under its old key before re-adding. If another entry has
+                // newWindowName in another case, that entry is overwritten.
                 _windows.Remove(entry.Key);
                 entry.Key = newWindowName;
                 _windows[newWindowName] = entry;

@@ -12,12 +12,14 @@ public static class Saver
 
     public static string GetPathOfSaveDirectory(string saveName) => Path.Combine(Helper.persistentDataPath, "Saves", saveName);
 
-    static string ActiveDirectory => GetPathOfSaveDirectory(OptionHolder.GetString("activeSave", "Save0"));
+    internal static string ActiveDirectory => GetPathOfSaveDirectory(OptionHolder.GetString("activeSave", "Save0"));
 
-    // Reads the active save and opens a window for each top-level code file.
+    // Closes the windows of the save before, reads the active save and opens a window for each top-level code file.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Load(MainSim mainSim)
     {
+        foreach (CodeWindow window in mainSim.workspace.codeWindows.Values.ToList())
+            mainSim.workspace.RemoveWindow(window);
         string dir = ActiveDirectory;
         string file = Path.Combine(dir, "save.json");
         currentJson = File.Exists(file) ? File.ReadAllText(file) : "{\"version\":1}";
