@@ -82,11 +82,15 @@ namespace TheEditorWasReplaced.Tests
             Assert.Equal("d = 1\n", File.ReadAllText(Path.Combine(dir, "lib/more/deep.py")));
             Assert.True(Exists(dir, "main.py"));
             Assert.False(Exists(dir, "lib.util.py") || Exists(dir, "lib.more.deep.py"));
-            // The save's own replacing of an older copy is no deletion on disk: the windows stay.
+            // The file created on disk opens; the save's own moves and replacing of an older copy
+            // open no second windows and close none.
+            Assert.True(Until(() => Game.Workspace.codeWindows.ContainsKey("lib.__builtins__")));
             Until(() => false, 10);
-            Assert.Equal(new[] { "lib.more.deep", "lib.util", "main" }, Game.Workspace.codeWindows.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "lib.__builtins__", "lib.more.deep", "lib.util", "main" },
+                Game.Workspace.codeWindows.Keys.OrderBy(k => k));
 
-            Game.Window("lib.more.deep").transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+            foreach (string key in new[] { "lib.more.deep", "lib.__builtins__" })
+                Game.Window(key).transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
             Saver.Save(Game.Sim);
             Assert.False(Exists(dir, "lib/more/deep.py"));
             Assert.True(Exists(dir, "lib/util.py") && Exists(dir, "lib/__builtins__.py") && Exists(dir, "extra.py"));
@@ -103,13 +107,18 @@ namespace TheEditorWasReplaced.Tests
         }, ("main.py", "m = 1\n"), ("lib/more/deep.py", "d = 1\n"));
 
         [Fact]
-        public void NestedFilesEditedOrDeletedOnDiskUpdateOrCloseTheirWindows() => InSave(dir =>
+        public void NestedFilesEditedCreatedOrDeletedOnDiskUpdateOpenOrCloseTheirWindows() => InSave(dir =>
         {
             File.WriteAllText(Path.Combine(dir, "lib/util.py"), "u = 5\n");
+            File.WriteAllText(Path.Combine(dir, "lib/brand_new.py"), "n = 1\n");
             File.Delete(Path.Combine(dir, "lib/gone.py"));
             Assert.True(Until(() => Game.Window("lib.util").CodeInput.text == "u = 5\n"));
             Assert.True(Until(() => !Game.Workspace.codeWindows.ContainsKey("lib.gone")));
+            Assert.True(Until(() => Game.Workspace.codeWindows.ContainsKey("lib.brand_new")));
             Assert.Equal("m = 1\n", Game.Window("main").CodeInput.text);
+            // The save keeps the new file.
+            Saver.Save(Game.Sim);
+            Assert.Equal("n = 1\n", File.ReadAllText(Path.Combine(dir, "lib/brand_new.py")));
         }, ("main.py", "m = 1\n"), ("lib/util.py", "u = 1\n"), ("lib/gone.py", "g = 1\n"));
 
         [Fact]

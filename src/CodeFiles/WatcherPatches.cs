@@ -37,15 +37,19 @@ namespace TheEditorWasReplaced.CodeFiles
         }
 
         /// <summary>On the main thread: each edited nested file's text goes into its window, as the
-        /// game does for top-level files.</summary>
+        /// game does for top-level files; a new nested file opens as on load.</summary>
         public static void ApplyCodeChangesPostfix()
         {
             Workspace workspace = MainSim.Inst != null ? MainSim.Inst.workspace : null;
             foreach (string key in _changed.Keys)
             {
-                if (!_changed.TryRemove(key, out string path) || workspace == null || !File.Exists(path)
-                    || !workspace.codeWindows.TryGetValue(key, out CodeWindow window) || window == null)
+                if (!_changed.TryRemove(key, out string path) || workspace == null || !File.Exists(path))
                     continue;
+                if (!workspace.codeWindows.TryGetValue(key, out CodeWindow window) || window == null)
+                {
+                    WorkspaceFiles.OpenExternalFiles(workspace);
+                    continue;
+                }
                 window.CodeInput.text = File.ReadAllText(path);
                 window.UpdateTokens();
             }
