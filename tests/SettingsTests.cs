@@ -84,6 +84,9 @@ namespace TheEditorWasReplaced.Tests
             foreach (var (game, mod) in new[] { ("file watcher", "code indent"), ("menu", "toggle output bar"),
                 ("UI size", "output scrollback"), ("language", "editor font") })
                 Assert.Same(Ui(game), Ui(mod));
+            // Init again (as a start retried after a failure runs it) lists each option once.
+            Options.GameOptions.Init();
+            Assert.Equal(all.Select(o => o.optionName), GetAllOptions().Select(o => o.optionName));
         }
 
         [Fact]

@@ -35,6 +35,9 @@ internal static class GameOptions
 
     internal static void Init()
     {
+        // A repeated call starts the list and the change handler afresh rather than adding to them.
+        _options.Clear();
+        OptionHolder.OnOptionChanged -= onOptionChanged;
         // "file watcher" and "menu" supply the cycle and key-bind UIs. If either is missing, no
         // option is registered and no change handler is subscribed.
         OptionSO[] loaded = Resources.LoadAll<OptionSO>("Options/");
