@@ -103,6 +103,19 @@ namespace TheEditorWasReplaced.Tests
             Assert.DoesNotContain("lib.util@", Rows());
             Options("disabled", "2 spaces");
             Game.Load(Game.SaveDir);
+
+            // A window opened in another workspace on the same canvas, then one in the first
+            // again, leaves one sidebar.
+            Assert.Equal(1, Game.StartApart(Game.NewFolder(), Game.NewSave(("main.py", "")), () =>
+            {
+                Workspace first = MainSim.Inst.workspace;
+                GameScene.Child(first.transform.parent, "Workspace2", Vector2.zero, Vector2.one).gameObject
+                    .AddComponent<Workspace>().OpenCodeWindow("other");
+                EngineLoop.Run(2);
+                first.OpenCodeWindow("main");
+                EngineLoop.Run(2);
+                return Resources.FindObjectsOfTypeAll<RectTransform>().Count(r => r.name == "TEWR_Sidebar");
+            }));
         }
 
         [Fact]

@@ -209,9 +209,11 @@ namespace TheEditorWasReplaced.Sidebar
                 _expandedDirs.Add(dir);
         }
 
-        /// <summary>Drops every per-workspace reference.</summary>
+        /// <summary>Destroys the panel and drops every per-workspace reference.</summary>
         private static void reset()
         {
+            if (_panel != null && _panel)
+                UnityEngine.Object.Destroy(_panel.gameObject);
             _panel = null;
             _content = null;
             _viewportRect = null;
