@@ -32,16 +32,17 @@ namespace TheEditorWasReplaced.Shared
         }
 
         /// <summary>
-        /// Null-if-outside variant of RelativePath: null when fullPath does not start with
+        /// Null-if-outside variant of RelativePath: null when fullPath does not lie under
         /// basePath, else RelativePath's result.
         /// </summary>
         public static string RelativePathOrNull(string basePath, string fullPath)
         {
             // Both paths go through GetFullPath so ".." segments are resolved before the prefix
-            // comparison.
-            var root = Path.GetFullPath(basePath);
+            // comparison, which is ordinal and ends at a separator so a sibling such as "Save01"
+            // is not under "Save0".
+            var root = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var full = Path.GetFullPath(fullPath);
-            return full.StartsWith(root) ? RelativePath(root, full) : null;
+            return full.StartsWith(root, StringComparison.Ordinal) ? RelativePath(root, full) : null;
         }
 
         /// <summary>

@@ -301,13 +301,13 @@ namespace TheEditorWasReplaced.Sidebar
         /// <summary>The Execute sprite, tinted for idle display.</summary>
         private static Sprite executeRunSprite()
         {
-            return ModIcons.Tinted(fetchWindowSprites().Execute, _runIdleColor);
+            return ModIcons.Tinted(fetchWindowSprites()?.Execute, _runIdleColor);
         }
 
         /// <summary>The Stop sprite, tinted red while a body is executing.</summary>
         private static Sprite executeStopSprite()
         {
-            return ModIcons.Tinted(fetchWindowSprites().Stop, _runExecColor);
+            return ModIcons.Tinted(fetchWindowSprites()?.Stop, _runExecColor);
         }
 
         /// <summary>The Execute and Stop sprites taken from a tracked window.</summary>
