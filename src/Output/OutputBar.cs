@@ -342,9 +342,9 @@ namespace TheEditorWasReplaced.Output
             TextMeshProUGUI title = UiFactory.CreateTmpText(_strip, "Label", _textFontSize, _textColor,
                 TextAlignmentOptions.MidlineLeft);
             title.rectTransform.offsetMin = new Vector2(48f, 0f);
-            // A right inset of 340 keeps the title clear of the preserve row and buttons, which
-            // reach 144 + 180 = 324 from the right edge.
-            title.rectTransform.offsetMax = new Vector2(-340f, 0f);
+            // A right inset of 366 keeps the title clear of the preserve row and buttons, which
+            // reach 170 + 180 = 350 from the right edge.
+            title.rectTransform.offsetMax = new Vector2(-366f, 0f);
             title.text = "Output";
             title.raycastTarget = false;
 
@@ -391,9 +391,9 @@ namespace TheEditorWasReplaced.Output
             row.anchorMax = new Vector2(1f, 0.5f);
             row.pivot = new Vector2(1f, 0.5f);
             row.sizeDelta = new Vector2(_preserveRowWidth, StripHeight);
-            // Sits three button slots (144) in from the right edge, left of the clear, caret and
-            // open-file buttons.
-            row.anchoredPosition = new Vector2(-(_buttonSize + _buttonGap) * 3f, 0f);
+            // Sits 26 plus three button slots (170) in from the right edge, left of the clear,
+            // caret and open-file buttons.
+            row.anchoredPosition = new Vector2(-(26f + (_buttonSize + _buttonGap) * 3f), 0f);
 
             Image rowImage = row.GetComponent<Image>();
             // A clear image still catches clicks, so the whole row toggles, not just the box.
@@ -869,6 +869,9 @@ namespace TheEditorWasReplaced.Output
                 if (_text != null && _text)
                 {
                     _text.font = FontAssets.Get(ModConfig.ConsoleFontName);
+                    // refreshText skips unchanged text, so the content is sized to the new font here.
+                    Canvas.ForceUpdateCanvases();
+                    _content.sizeDelta = new Vector2(0f, _text.preferredHeight + _textInsetY * 2f);
                     _dirty = true;
                 }
             }

@@ -23,6 +23,7 @@ namespace TheEditorWasReplaced.Shared
         /// This tracks hover so that the end of a drag returns to the hover or idle color.
         /// </summary>
         private bool _hot;
+        private bool _dragging;
         private Action<PointerEventData> _onBegin;
         private Action<PointerEventData> _onUpdate;
         private Action _onEnd;
@@ -43,11 +44,13 @@ namespace TheEditorWasReplaced.Shared
         public void OnPointerExit(PointerEventData eventData)
         {
             _hot = false;
-            _image.color = _idleColor;
+            // A drag keeps its color when the pointer leaves the thin handle.
+            _image.color = _dragging ? _dragColor : _idleColor;
         }
 
         public void OnBeginDrag(PointerEventData eventData)
         {
+            _dragging = true;
             _image.color = _dragColor;
             _onBegin?.Invoke(eventData);
         }
@@ -59,6 +62,7 @@ namespace TheEditorWasReplaced.Shared
 
         public void OnEndDrag(PointerEventData eventData)
         {
+            _dragging = false;
             _image.color = _hot ? _hoverColor : _idleColor;
             _onEnd?.Invoke();
         }
