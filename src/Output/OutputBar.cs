@@ -155,14 +155,14 @@ namespace TheEditorWasReplaced.Output
             _wasDirty = _dirty;
 
             if (_dirty
-                && (!_isStreaming(now) || now - _lastRefreshAt >= _refreshInterval))
+                && (!isStreaming(now) || now - _lastRefreshAt >= _refreshInterval))
             {
                 refreshText();
             }
             refreshUnread();
         }
 
-        private static bool _isStreaming(float now)
+        private static bool isStreaming(float now)
         {
             return now - _lastOutputChange < _streamWindow;
         }

@@ -126,7 +126,7 @@ namespace TheEditorWasReplaced.Sidebar
 
         /// <summary>Forces the next <see cref="Tick"/>'s signature check to rebuild rows, for
         /// changes the signature doesn't cover (such as the row display options).</summary>
-        internal static void IndentChanged() { _signatureLength = -1; }
+        internal static void RowOptionsChanged() { _signatureLength = -1; }
 
         /// <summary>Sets the panel width, clamped to the valid range while the panel exists, and
         /// reflows the top buttons so they stay tiled edge to edge. Without a panel the width is
@@ -371,7 +371,7 @@ namespace TheEditorWasReplaced.Sidebar
             if (option == "UI size")
                 applyUiScale();
             else if (option == "sidebar indent" || option == "show file paths" || option == "show delete buttons")
-                IndentChanged();
+                RowOptionsChanged();
         }
 
         /// <summary>

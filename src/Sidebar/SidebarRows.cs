@@ -17,7 +17,7 @@ namespace TheEditorWasReplaced.Sidebar
     internal static class SidebarRows
     {
         /// <summary>The size of both per-row action buttons.</summary>
-        private const float _runButtonSize = 36f;
+        private const float _actionButtonSize = 36f;
         // ========== Colors ==========
         private static readonly Color _buttonBackground = new Color(0.17f, 0.2f, 0.24f);
         private static readonly Color _fileShown = new Color(0.22f, 0.26f, 0.30f);
@@ -290,7 +290,7 @@ namespace TheEditorWasReplaced.Sidebar
             rect.anchorMin = new Vector2(1f, 0.5f);
             rect.anchorMax = new Vector2(1f, 0.5f);
             rect.pivot = new Vector2(0.5f, 0.5f);
-            rect.sizeDelta = new Vector2(_runButtonSize, _runButtonSize);
+            rect.sizeDelta = new Vector2(_actionButtonSize, _actionButtonSize);
             // Centers are 22 and 62 from the right edge. 62 - 22 = 40, minus the 36 width, gives
             // the 4 gap.
             rect.anchoredPosition = new Vector2(-(22f + index * 40f), 0f);

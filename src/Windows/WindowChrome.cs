@@ -32,16 +32,16 @@ namespace TheEditorWasReplaced.Windows
             if (sourceRect.parent.Find("TEWR_HideButton") != null) return;
 
             // delete→trash: give the delete button the trash sprite unless it already has it.
-            Image ximg = sourceRect.Find("Image")?.GetComponent<Image>();
-            if (ximg != null && (ximg.sprite == null || ximg.sprite.name != "TEWR_Trash"))
+            Image deleteIcon = sourceRect.Find("Image")?.GetComponent<Image>();
+            if (deleteIcon != null && (deleteIcon.sprite == null || deleteIcon.sprite.name != "TEWR_Trash"))
             {
                 sourceRect.Find("TextTitle")?.gameObject.SetActive(false);
 
-                ximg.sprite = ModIcons.TrashSprite(((RectTransform)ximg.transform).rect.height);
-                ximg.type = Image.Type.Simple;
-                ximg.preserveAspect = true;
-                ximg.color = Color.white;
-                ximg.raycastTarget = false;          // let clicks pass through the icon
+                deleteIcon.sprite = ModIcons.TrashSprite(((RectTransform)deleteIcon.transform).rect.height);
+                deleteIcon.type = Image.Type.Simple;
+                deleteIcon.preserveAspect = true;
+                deleteIcon.color = Color.white;
+                deleteIcon.raycastTarget = false;          // let clicks pass through the icon
             }
 
             // Shift the minimize and delete buttons left by one slot to make room for the hide button.
@@ -67,23 +67,23 @@ namespace TheEditorWasReplaced.Windows
             hide.name = "TEWR_HideButton";
             ((RectTransform)hide.transform).anchoredPosition = headerPos;
 
-            Image hide_img = hide.transform.Find("Image")?.GetComponent<Image>();
-            if (hide_img != null)
+            Image hideIcon = hide.transform.Find("Image")?.GetComponent<Image>();
+            if (hideIcon != null)
             {
-                hide_img.sprite = ModIcons.XMarkSprite(((RectTransform)hide_img.transform).rect.height);
+                hideIcon.sprite = ModIcons.XMarkSprite(((RectTransform)hideIcon.transform).rect.height);
             }
 
-            Button hide_btn = hide.GetComponent<Button>();
+            Button hideButton = hide.GetComponent<Button>();
             // A fresh event drops the cloned listeners, so the hide button never triggers the
             // delete action.
-            hide_btn.onClick = new Button.ButtonClickedEvent();
+            hideButton.onClick = new Button.ButtonClickedEvent();
             // entry.Key is read at click time, so a renamed window is still hidden under its
             // current key.
-            hide_btn.onClick.AddListener(() => EditorWindows.TryHide(entry.Key));
-            ColoredButton sourceButton = hide.GetComponent<ColoredButton>();
-            if (sourceButton != null)
+            hideButton.onClick.AddListener(() => EditorWindows.TryHide(entry.Key));
+            ColoredButton coloredButton = hide.GetComponent<ColoredButton>();
+            if (coloredButton != null)
             {
-                sourceButton.SetTooltipDescription("button_tooltip_close_docs");
+                coloredButton.SetTooltipDescription("button_tooltip_close_docs");
             }
         }
     }

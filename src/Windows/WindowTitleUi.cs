@@ -112,10 +112,10 @@ namespace TheEditorWasReplaced.Windows
             // Tooltip with the full name for truncated labels.
             TewrNameTooltip.Attach(title.Label);
 
-            Button hover = labelGo.AddComponent<Button>();
-            hover.targetGraphic = title.Label;
+            Button labelButton = labelGo.AddComponent<Button>();
+            labelButton.targetGraphic = title.Label;
             // A click on the label starts editing.
-            hover.onClick.AddListener(() => beginTitleEdit(entry, title));
+            labelButton.onClick.AddListener(() => beginTitleEdit(entry, title));
 
             // Edit field over the label's rect, hidden until beginTitleEdit shows it.
             GameObject editGo = new GameObject("TEWR_TitleEdit", typeof(RectTransform), typeof(Image));
