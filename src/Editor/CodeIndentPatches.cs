@@ -185,9 +185,8 @@ internal static class CodeIndentPatches
             lines.Add(j);
         }
 
-        bool shiftTab = shiftTabPressed;
         // Not a multiline selection.
-        if (!(lines.Count > 1 | shiftTab))
+        if (!(lines.Count > 1 || shiftTabPressed))
             return true;
 
         var indented = new System.Text.StringBuilder(prevText);
@@ -196,7 +195,7 @@ internal static class CodeIndentPatches
         // to be processed.
         foreach (int i in lines)
         {
-            if (shiftTab)
+            if (shiftTabPressed)
             {
                 // Only lines with two leading spaces change; others are left as they are.
                 if (indented.Length > i + 2 && indented[i + 1] == ' ' && indented[i + 2] == ' ')
@@ -213,7 +212,7 @@ internal static class CodeIndentPatches
         }
 
         input.text = indented.ToString();
-        if (shiftTab)
+        if (shiftTabPressed)
         {
             if (backwards)
             {

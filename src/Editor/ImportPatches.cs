@@ -278,7 +278,7 @@ namespace TheEditorWasReplaced.Editor
             // The element store type needs a public parameterless constructor for
             // Activator.CreateInstance.
             Type scopeType = elementsOf(prototype).GetType();
-            object scope = System.Activator.CreateInstance(scopeType);
+            object scope = Activator.CreateInstance(scopeType);
             ConstructorInfo constructor = typeof(PyModule).GetConstructor(new[] { scopeType, typeof(string) });
 
             return (PyModule)constructor.Invoke(new object[] { scope, name });

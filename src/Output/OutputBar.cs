@@ -466,14 +466,13 @@ namespace TheEditorWasReplaced.Output
                 return;
             }
 
-            bool preserve = _preserve;
             if (_preserveCheck != null && _preserveCheck)
             {
-                _preserveCheck.gameObject.SetActive(preserve);
+                _preserveCheck.gameObject.SetActive(_preserve);
             }
             if (_preserveLabel != null && _preserveLabel)
             {
-                _preserveLabel.color = preserve ? _textColor : _iconColor;
+                _preserveLabel.color = _preserve ? _textColor : _iconColor;
             }
         }
 

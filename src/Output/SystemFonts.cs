@@ -121,8 +121,7 @@ internal static class SystemFonts
         {
             foreach (string directory in FontDirectories())
                 EnumerateDirectory(directory, 0);
-            string summary = _system.Count.ToString();
-            Plugin.Logger.LogInfo("SystemFonts: found " + summary + " installed monospaced fonts.");
+            Plugin.Logger.LogInfo("SystemFonts: found " + _system.Count + " installed monospaced fonts.");
         }
         catch (System.Exception e)
         {

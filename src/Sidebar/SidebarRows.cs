@@ -233,7 +233,7 @@ namespace TheEditorWasReplaced.Sidebar
             // The -90 keeps the label clear of both buttons. Delete is centered 62 from the right
             // edge and is 36 wide, so its left edge sits at 80, leaving a 10 gap.
             row.Label.rectTransform.offsetMax = new Vector2(-90f, -6f);
-            TheEditorWasReplaced.Shared.TewrNameTooltip.Attach(row.Label);
+            TewrNameTooltip.Attach(row.Label);
             rect.gameObject.AddComponent<TooltipAccessor>().tooltipHandler = row.Label.gameObject;
 
             // Created with no sprite; CreateFileRow sets the run or stop sprite on RunIcon at each
@@ -244,7 +244,7 @@ namespace TheEditorWasReplaced.Sidebar
             // Depends on CreateIconButton naming its icon child "Icon".
             row.RunIcon = row.RunRect.Find("Icon").GetComponent<Image>();
 
-            row.DeleteRect = UiFactory.CreateIconButton("Delete", rect, _buttonBackground, TheEditorWasReplaced.Shared.ModIcons.TrashSprite(14.400001f), new Vector2(6f, 6f), out var deleteButton);
+            row.DeleteRect = UiFactory.CreateIconButton("Delete", rect, _buttonBackground, ModIcons.TrashSprite(14.400001f), new Vector2(6f, 6f), out var deleteButton);
             placeActionButton(row.DeleteRect, 1);
             row.DeleteButton = deleteButton;
             return row;
@@ -266,8 +266,8 @@ namespace TheEditorWasReplaced.Sidebar
             var row = new DirRow { Rect = rect, Background = rect.GetComponent<Image>(), Button = rect.GetComponent<Button>() };
             row.Button.targetGraphic = row.Background;
 
-            row.Chevron = UiFactory.CreateIcon(rect, "Chevron", TheEditorWasReplaced.Shared.ModIcons.ChevronSprite(20f), new Color(0.55f, 0.58f, 0.62f), 20f, new Vector2(26f, 0f));
-            UiFactory.CreateIcon(rect, "FolderIcon", TheEditorWasReplaced.Shared.ModIcons.FolderSprite(24f), new Color(0.75f, 0.78f, 0.82f), 24f, new Vector2(56f, 0f));
+            row.Chevron = UiFactory.CreateIcon(rect, "Chevron", ModIcons.ChevronSprite(20f), new Color(0.55f, 0.58f, 0.62f), 20f, new Vector2(26f, 0f));
+            UiFactory.CreateIcon(rect, "FolderIcon", ModIcons.FolderSprite(24f), new Color(0.75f, 0.78f, 0.82f), 24f, new Vector2(56f, 0f));
 
             row.Label = UiFactory.CreateTmpText(rect, "Label", 24f, _dirLabel, TMPro.TextAlignmentOptions.MidlineLeft);
             row.Label.overflowMode = TMPro.TextOverflowModes.Ellipsis;
@@ -275,7 +275,7 @@ namespace TheEditorWasReplaced.Sidebar
             // created above.
             row.Label.rectTransform.offsetMin = new Vector2(74f, 6f);
             row.Label.rectTransform.offsetMax = new Vector2(-16f, -6f);
-            TheEditorWasReplaced.Shared.TewrNameTooltip.Attach(row.Label);
+            TewrNameTooltip.Attach(row.Label);
             rect.gameObject.AddComponent<TooltipAccessor>().tooltipHandler = row.Label.gameObject;
             return row;
         }

@@ -164,7 +164,7 @@ namespace TheEditorWasReplaced.Windows
             pruneDestroyed();
             // The projection is lazy: Key and Shown are read when the caller enumerates, not when
             // this returns.
-            return _windows.Values.Select(delegate (TrackedWindow e) { return new KeyValuePair<string, bool>(e.Key, e.Shown); });
+            return _windows.Values.Select(e => new KeyValuePair<string, bool>(e.Key, e.Shown));
         }
 
         internal static IEnumerable<TrackedWindow> TrackedSnapshot()
@@ -215,7 +215,7 @@ namespace TheEditorWasReplaced.Windows
             {
                 object result = GameApi.IsExecuting.GetValue(entry.CodeWindow);
                 // A non-bool result counts as not executing.
-                if (result is bool && (bool)result) _executing.Add(entry.Key);
+                if (result is bool executing && executing) _executing.Add(entry.Key);
             }
         }
 

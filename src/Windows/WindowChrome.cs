@@ -24,7 +24,7 @@ namespace TheEditorWasReplaced.Windows
             Component window = entry.CodeWindow;
 
             // Locate the DeleteButton to clone.
-            Button source = window.GetComponentsInChildren<Button>(true).FirstOrDefault(delegate (Button b) { return b.name == "DeleteButton"; });
+            Button source = window.GetComponentsInChildren<Button>(true).FirstOrDefault(b => b.name == "DeleteButton");
             if (source == null) return; // game internals changed → whole feature off.
             RectTransform sourceRect = (RectTransform)source.transform;
 
@@ -50,7 +50,7 @@ namespace TheEditorWasReplaced.Windows
             // left, and the hide button takes delete's old spot.
             float slot = sourceRect.sizeDelta.x + 12f; // header slot = button width + gap
 
-            Button minimize = window.GetComponentsInChildren<Button>(true).FirstOrDefault(delegate (Button b) { return b.name == "MinimizeButton"; });
+            Button minimize = window.GetComponentsInChildren<Button>(true).FirstOrDefault(b => b.name == "MinimizeButton");
             if (minimize != null) ((RectTransform)minimize.transform).anchoredPosition -= new Vector2(slot, 0f);
 
             sourceRect.anchoredPosition -= new Vector2(slot, 0f);

@@ -139,8 +139,8 @@ namespace TheEditorWasReplaced.Windows
             viewport.offsetMin = new Vector2(10f, 3f);
             viewport.offsetMax = new Vector2(-10f, -3f);
 
-            TMPro.TextMeshProUGUI valueText = UiFactory.CreateTmpText(viewport, "Value", (float)title.Label.fontSize, Color.white, TMPro.TextAlignmentOptions.Left);
-            TMPro.TextMeshProUGUI placeholder = UiFactory.CreateTmpText(viewport, "Placeholder", (float)title.Label.fontSize, new Color(0.45f, 0.48f, 0.53f), TMPro.TextAlignmentOptions.Left);
+            TMPro.TextMeshProUGUI valueText = UiFactory.CreateTmpText(viewport, "Value", title.Label.fontSize, Color.white, TMPro.TextAlignmentOptions.Left);
+            TMPro.TextMeshProUGUI placeholder = UiFactory.CreateTmpText(viewport, "Placeholder", title.Label.fontSize, new Color(0.45f, 0.48f, 0.53f), TMPro.TextAlignmentOptions.Left);
             placeholder.text = "name...";
 
             title.EditField.textViewport = viewport;
