@@ -543,9 +543,9 @@ namespace TheEditorWasReplaced.Output
             sb.anchorMin = new Vector2(1f, 0f);
             sb.anchorMax = new Vector2(1f, 1f);
             sb.pivot = new Vector2(1f, 0.5f);
-            sb.offsetMin = new Vector2(-24.6f, 4f);
+            sb.offsetMin = new Vector2(-(SidebarPanel.Margin + _scrollbarWidth), 4f);
             // A top inset of 60 clears the 56-high strip with a gap of 4.
-            sb.offsetMax = new Vector2(-18.6f, -60f);
+            sb.offsetMax = new Vector2(-SidebarPanel.Margin, -60f);
             sb.GetComponent<Image>().color = new Color(0.13f, 0.15f, 0.18f);
 
             Scrollbar bar = sb.gameObject.AddComponent<Scrollbar>();
@@ -620,7 +620,7 @@ namespace TheEditorWasReplaced.Output
             // This is the height limit in the bar's own unscaled units, never under MinHeight. At
             // canvas height 1080 it is 956.4 at scale 1 and 416.4 at scale 2.
             _maxHeight = Mathf.Max(MinHeight,
-                (_layoutCanvasHeight / scale) - 105f - 18.6f);
+                (_layoutCanvasHeight / scale) - SidebarPanel.HudInset - SidebarPanel.Margin);
 
             _bar.anchorMin = new Vector2(0f, 0f);
             _bar.anchorMax = new Vector2(1f, 0f);

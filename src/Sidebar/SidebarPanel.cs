@@ -315,7 +315,7 @@ namespace TheEditorWasReplaced.Sidebar
             _viewportRect.offsetMin = new Vector2(0f, Margin);
             // The right inset of 24.6 is Margin plus _scrollbarWidth. The track below uses the
             // same top and bottom insets, so it spans exactly the viewport's height.
-            _viewportRect.offsetMax = new Vector2(-24.6f, -261.6f);
+            _viewportRect.offsetMax = new Vector2(-(Margin + _scrollbarWidth), -261.6f);
 
             var viewportMask = _viewportRect.GetComponent<Mask>();
             viewportMask.showMaskGraphic = false;
@@ -548,8 +548,8 @@ namespace TheEditorWasReplaced.Sidebar
             trackRect.pivot = new Vector2(1f, 0.5f);
             // These are the same vertical insets as the viewport, so the handle's travel matches
             // the scrolled area.
-            trackRect.offsetMin = new Vector2(-24.6f, Margin);
-            trackRect.offsetMax = new Vector2(-18.6f, -261.6f);
+            trackRect.offsetMin = new Vector2(-(Margin + _scrollbarWidth), Margin);
+            trackRect.offsetMax = new Vector2(-Margin, -261.6f);
             trackRect.GetComponent<Image>().color = new Color(0.13f, 0.15f, 0.18f);
             _trackRect = trackRect;
 

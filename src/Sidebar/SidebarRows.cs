@@ -86,7 +86,7 @@ namespace TheEditorWasReplaced.Sidebar
             var shown = EditorWindows.IsShown(key);
             // Left edge indents by depth from an 18.6 margin, and the bottom sits 48 below y, so y
             // is the row's top edge. With indent 20 at depth 2: x = 58.6, bottom = y - 48.
-            row.Rect.offsetMin = new Vector2(18.6f + depth * ModConfig.SidebarIndentWidth, y - 48f);
+            row.Rect.offsetMin = new Vector2(SidebarPanel.Margin + depth * ModConfig.SidebarIndentWidth, y - SidebarPanel.RowHeight);
             row.Rect.offsetMax = new Vector2(-6f, y);
             // Pooled rows keep the previous binding's colors, so both shown and hidden states are
             // set on every bind.
@@ -132,7 +132,7 @@ namespace TheEditorWasReplaced.Sidebar
         {
             var row = acquireDirRow();
             row.Path = fullPath;
-            row.Rect.offsetMin = new Vector2(18.6f + depth * ModConfig.SidebarIndentWidth, y - 48f);
+            row.Rect.offsetMin = new Vector2(SidebarPanel.Margin + depth * ModConfig.SidebarIndentWidth, y - SidebarPanel.RowHeight);
             row.Rect.offsetMax = new Vector2(-6f, y);
             row.Background.color = _dirBackground;
             row.Label.color = _dirLabel;
@@ -244,7 +244,7 @@ namespace TheEditorWasReplaced.Sidebar
             // Depends on CreateIconButton naming its icon child "Icon".
             row.RunIcon = row.RunRect.Find("Icon").GetComponent<Image>();
 
-            row.DeleteRect = UiFactory.CreateIconButton("Delete", rect, _buttonBackground, ModIcons.TrashSprite(14.400001f), new Vector2(6f, 6f), out var deleteButton);
+            row.DeleteRect = UiFactory.CreateIconButton("Delete", rect, _buttonBackground, ModIcons.TrashSprite(_actionButtonSize * 0.4f), new Vector2(6f, 6f), out var deleteButton);
             placeActionButton(row.DeleteRect, 1);
             row.DeleteButton = deleteButton;
             return row;

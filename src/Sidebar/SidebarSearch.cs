@@ -52,8 +52,8 @@ namespace TheEditorWasReplaced.Sidebar
             rect.pivot = new Vector2(0.5f, 1f);
             // These starting offsets are replaced by applySearchLayout whenever visibility is set
             // with a live panel.
-            rect.offsetMin = new Vector2(18.6f, -183.6f);
-            rect.offsetMax = new Vector2(-18.6f, -123.6f);
+            rect.offsetMin = new Vector2(SidebarPanel.Margin, -183.6f);
+            rect.offsetMax = new Vector2(-SidebarPanel.Margin, -123.6f);
             rect.GetComponent<Image>().color = new Color(0.15f, 0.17f, 0.20f);
 
             _search = rect.gameObject.AddComponent<TMPro.TMP_InputField>();
@@ -188,10 +188,10 @@ namespace TheEditorWasReplaced.Sidebar
             // The field spans 192.6 to 252.6 from the top. When shown, the list starts at 192.6 +
             // 69 = 261.6, which is 60 of field height plus a 9 gap. When hidden, the list starts
             // at 192.6.
-            float gap = _searchVisible ? 69f : 0f;
+            float gap = _searchVisible ? SidebarPanel.SearchHeight + SidebarPanel.ButtonRowGap : 0f;
             float searchTop = 192.6f;
-            _searchRect.offsetMin = new Vector2(18.6f, -(searchTop + 60f));
-            _searchRect.offsetMax = new Vector2(-18.6f, -searchTop);
+            _searchRect.offsetMin = new Vector2(SidebarPanel.Margin, -(searchTop + SidebarPanel.SearchHeight));
+            _searchRect.offsetMax = new Vector2(-SidebarPanel.Margin, -searchTop);
             float viewportTop = searchTop + gap;
             SidebarPanel._viewportRect.offsetMax = new Vector2(
                 SidebarPanel._viewportRect.offsetMax.x,

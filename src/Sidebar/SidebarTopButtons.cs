@@ -72,15 +72,15 @@ namespace TheEditorWasReplaced.Sidebar
             float iconBoxSize = 60f;
             // The 37.2 is the two 18.6 side insets. For Width 500: rowWidth = 500 - 37.2 - 360 =
             // 102.8 and gap = 102.8 / 5 = 25.7.
-            float rowWidth = SidebarPanel.Width - 37.2f - _topButtonCount * iconBoxSize;
+            float rowWidth = SidebarPanel.Width - 2f * SidebarPanel.Margin - _topButtonCount * iconBoxSize;
             float gap = rowWidth / (_topButtonCount - 1);
             rect.anchorMin = new Vector2(1f, 1f);
             rect.anchorMax = new Vector2(1f, 1f);
             rect.pivot = new Vector2(1f, 0.5f);
             // Index 0 is the rightmost column. With gap 25.7, index 1 spans 164.3 to 104.3 in from
             // the right edge.
-            rect.offsetMin = new Vector2(-(18.6f + (index + 1) * iconBoxSize + index * gap), -183.6f);
-            rect.offsetMax = new Vector2(-(18.6f + index * (iconBoxSize + gap)), -123.6f);
+            rect.offsetMin = new Vector2(-(SidebarPanel.Margin + (index + 1) * iconBoxSize + index * gap), -183.6f);
+            rect.offsetMax = new Vector2(-(SidebarPanel.Margin + index * (iconBoxSize + gap)), -123.6f);
         }
     }
 }
